@@ -443,8 +443,7 @@ namespace Autodesk.Revit.Config.Client
         {
             EndpointElement endpoint = null;
             var rvtConfig = await GetRevitConfigurationAsync().ConfigureAwait(false);
-            // The guard checks Insight, yet the next line reads TwinmotionEndpoints.
-            if (rvtConfig != null && rvtConfig.Insight != null)
+            if (rvtConfig != null && rvtConfig.TwinmotionEndpoints != null)
             {
                 endpoint = ConvertToEndpointElement(rvtConfig.TwinmotionEndpoints.Datasmith);
             }
