@@ -386,8 +386,7 @@ namespace Autodesk.Revit.Config.Client
         public static IRvtConfigSettingsAccessor CreateRevitConfigSettingsFileAccessor(ILogger log)
         {
             // Creating the File access object
-            var obj = new RvtConfigSettingsFileAccessor(log);
-            return obj;
+            return new RvtConfigSettingsFileAccessor(log);
         }
 
         /// <summary>
@@ -399,8 +398,7 @@ namespace Autodesk.Revit.Config.Client
         public static IRvtConfigSettingsAccessor CreateRevitConfigSettingsServiceAccessor(ILogger log, Uri uri)
         {
             // Create the service connectivity accessor
-            var obj = new RvtConfigSettingsServiceAccessor(log, uri, RvtConfigSettingsServiceAccessor.CreateHttpClientWrapper());
-            return obj;
+            return new RvtConfigSettingsServiceAccessor(log, uri, RvtConfigSettingsServiceAccessor.CreateHttpClientWrapper());
         }
 
         /// <summary>
@@ -494,14 +492,11 @@ namespace Autodesk.Revit.Config.Client
                     var uri = new UriBuilder(endpoint.Scheme, endpoint.Host, endpoint.Port, endpoint.Path).Uri;
 
                     string key = string.Format("{0}:{1}", geoRegionName, servicename);
-                    bool log = false;
                     if (!mEndpointsUriCacheForLogging.Keys.Contains(key) || (mEndpointsUriCacheForLogging.Keys.Contains(key) && (mEndpointsUriCacheForLogging[key] != uri.ToString())))
                     {
                         mEndpointsUriCacheForLogging[key] = uri.ToString();
-                        log = true;
-                    }
-                    if(log)
                         mCsa.GetLogger().LogMessage("Find " + servicename + " endpoint of region " + geoRegionName + " : " + uri.ToString());
+                    }
                 }
 
                 return endpoint;
@@ -628,8 +623,7 @@ namespace Autodesk.Revit.Config.Client
         private static EndpointElement ConvertToEndpointElement(Endpoint ep)
         {
             // A missing port becomes -1. Query is not carried over.
-            var endpoint = new EndpointElement { Host = ep.Host, Scheme = ep.Scheme, Port = (ep.Port != null) ? ep.Port.Value : -1, Path = ep.Path };
-            return endpoint;
+            return new EndpointElement { Host = ep.Host, Scheme = ep.Scheme, Port = (ep.Port != null) ? ep.Port.Value : -1, Path = ep.Path };
         }
         #endregion
 
