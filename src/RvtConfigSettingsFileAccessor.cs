@@ -38,8 +38,8 @@ namespace Autodesk.Revit.Config.Client
                 // absolute path would be combined as well.
                 if (!_configFileLocation.Contains("\\"))   //check there are "\\" in the path, if not then it's a relative path then combine it with the Dll location.
                 {
-                    var exeLocation = System.IO.Path.GetDirectoryName(typeof(RevitCloudClientSettingsWrapper).Assembly.Location);
-                    _configFileLocation = System.IO.Path.Combine(exeLocation, _configFileLocation);
+                    var dllLocation = System.IO.Path.GetDirectoryName(typeof(RevitCloudClientSettingsWrapper).Assembly.Location);
+                    _configFileLocation = System.IO.Path.Combine(dllLocation, _configFileLocation);
                 }
 
                 mLog?.LogMessage($"Start to read Revit config from file {_configFileLocation}.");
